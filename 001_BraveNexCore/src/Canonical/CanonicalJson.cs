@@ -151,7 +151,7 @@ public static class CanonicalJson
 
         if (d == 0)
         {
-            return d < 0 && double.IsNegative(d) ? "-0.0" : "0.0";
+            return d < 0 && BitConverter.DoubleToInt64Bits(d) < 0 ? "-0.0" : "0.0";
         }
 
         // Whole values below 1e16 get ".0", so 3 gives "3.0". Larger ones use round-trip format,

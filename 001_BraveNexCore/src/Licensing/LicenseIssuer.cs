@@ -85,14 +85,14 @@ public static class LicenseIssuer
                 if (expires.Length == 10)
                     DateTime.ParseExact(expires, "yyyy-MM-dd", CultureInfo.InvariantCulture);
                 else
-                    DateTimeOffset.Parse(expires.Replace("Z", "+00:00", StringComparison.Ordinal), CultureInfo.InvariantCulture);
+                    DateTimeOffset.Parse(expires.Replace("Z", "+00:00"), CultureInfo.InvariantCulture);
             }
             catch (Exception e) { throw new InvalidOperationException($"bad expiry value {expires}: {e.Message}"); }
         }
 
         // Features list.
         var features = (req.Features ?? "dashboard,cli")
-            .Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries).ToList();
+            .Split(',').Select(f => f.Trim()).Where(f => f.Length > 0).ToList();
         // Input such as " , " splits to nothing, so it gets the same defaults as a null list.
         if (features.Count == 0) features = new List<string> { "dashboard", "cli" };
 
@@ -162,7 +162,7 @@ public static class LicenseIssuer
         string claimsJson = System.Text.Encoding.UTF8.GetString(ms.ToArray());
         // The file copy and the signed canonical bytes come from the same JSON text.
         using var doc = JsonDocument.Parse(claimsJson);
-        byte[] canonical = CanonicalJson.GetBytes(CanonicalJson.Parse(claimsJson));
+        byte[] canonical = CanonicalJson.GetBytes(CanonicalJson.Parse(claimsJson), ensureAscii: false);
         byte[] sig = LicenseCrypto.Sign(canonical, priv);
 
         // Reserialize with the signature added at the end. The on-disk file is a

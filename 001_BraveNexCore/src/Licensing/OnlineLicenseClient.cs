@@ -87,7 +87,7 @@ public sealed class OnlineLicenseClient
             catch (Exception e) { throw new LicenseException($"online check signature is not valid base64: {e.Message}", "online_invalid"); }
 
             // Canonical bytes of the response without its top-level "signature".
-            var body = Canonical.CanonicalJson.GetBytes(root, sortKeys: false, exceptTopLevel: "signature");
+            var body = Canonical.CanonicalJson.GetBytes(root, ensureAscii: false, skipTopKey: "signature");
             var trusted = keys ?? LicenseCrypto.TrustedPublicKeys();
             // The signature is checked before any field is read, so nothing from an unverified
             // reply reaches the result.

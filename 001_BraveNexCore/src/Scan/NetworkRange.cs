@@ -21,7 +21,7 @@ public static class NetworkRange
             throw new ArgumentException("Enter a scan range such as 192.168.1.0/24 or 10.0.0.1-10.0.0.254.");
 
         // Accept one or more comma-separated targets; the union is scanned (each item bounded).
-        var parts = input.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var parts = input.Split(',').Select(p => p.Trim()).Where(p => p.Length > 0).ToArray();
         if (parts.Length == 0) throw new ArgumentException("Enter a scan range such as 192.168.1.0/24 or 10.0.0.1-10.0.0.254.");
 
         var set = new List<IPAddress>();
@@ -109,7 +109,7 @@ public static class NetworkRange
         // '/' is tested before '-', so text containing both is parsed as CIDR.
         if (part.Contains('/'))
         {
-            var parts = part.Split('/', 2, StringSplitOptions.TrimEntries);
+            var parts = part.Split('/', 2).Select(p => p.Trim()).ToArray();
             if (parts.Length != 2 || !TryParseIPv4(parts[0], out var baseIp) || !int.TryParse(parts[1], out int prefix) || prefix is < 0 or > 32)
                 throw new ArgumentException($"'{part}' is not a valid IPv4 CIDR (example: 192.168.1.0/24).");
             // UsableCount leaves out network and broadcast, except at /31 and /32.
@@ -121,7 +121,7 @@ public static class NetworkRange
 
         if (part.Contains('-'))
         {
-            var parts = part.Split('-', 2, StringSplitOptions.TrimEntries);
+            var parts = part.Split('-', 2).Select(p => p.Trim()).ToArray();
             if (parts.Length != 2 || !TryParseIPv4(parts[0], out var start) || !TryParseIPv4(parts[1], out var end))
                 throw new ArgumentException($"'{part}' is not a valid IPv4 range (example: 10.0.0.1-10.0.0.254).");
             uint a = ToUint(start), b = ToUint(end);

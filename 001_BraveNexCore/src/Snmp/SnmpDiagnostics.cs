@@ -153,7 +153,7 @@ public sealed class SnmpPacketLog
         // tick suffix. WriteAllText would otherwise overwrite the earlier file.
         if (File.Exists(path))
         {
-            path = Path.Combine(directory, $"{prefix}-{safeHost}-{stamp}-{Environment.TickCount64:x}.log");
+            path = Path.Combine(directory, $"{prefix}-{safeHost}-{stamp}-{Environment.TickCount:x}.log");
         }
 
         File.WriteAllText(path, log.Format());

@@ -40,9 +40,9 @@ public sealed class SupplyRow
 {
     public long? Level { get; init; }
     public long? Max { get; init; }
-    public int? Unit { get; init; }
-    public int? Class { get; init; }
-    public int? Type { get; init; }
+    public int? Unit { get; set; }
+    public int? Class { get; set; }
+    public int? Type { get; set; }
 }
 
 public sealed class ClassifiedSupply

@@ -12,7 +12,7 @@ internal static class Program
     private static int Main(string[] args)
     {
         LicenseService.IsShippedBuild = true;
-        AppLog.Write($"===== {System.DateTime.Now:yyyy-MM-dd HH:mm:ss} pid {Environment.ProcessId} BraveNex Fleet Manager {DashboardAssets.Version} args={string.Join(' ', args)}");
+        AppLog.Write($"===== {System.DateTime.Now:yyyy-MM-dd HH:mm:ss} pid {Environment.ProcessId} BraveNex Fleet Manager {BraveNex.Core.AppVersion.Current} args={string.Join(' ', args)}");
         var options = LaunchOptions.Parse(args);
         // Bad arguments exit with code 2, the same code used for config and server start failures.
         if (options.Error != null)
@@ -22,8 +22,7 @@ internal static class Program
         }
 
         // These must run before any form or dialog is created, including the support-mode dialogs
-        // below.
-        Application.SetHighDpiMode(HighDpiMode.SystemAware);
+        // below. System DPI awareness is set in App.config (net48 has no SetHighDpiMode).
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
 

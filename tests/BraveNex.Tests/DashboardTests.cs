@@ -1,0 +1,43 @@
+using System.Text.Json;
+using BraveNex.Core.Dashboard;
+using BraveNex.Core.Licensing;
+
+namespace BraveNex.Tests;
+
+public class DashboardTests
+{
+    internal static (MonitorService monitor, DashboardServer server) Start(LicenseService licenses, string? configJson = null)
+    {
+        var dir = TestSupport.TempDir();
+        if (configJson != null) File.WriteAllText(Path.Combine(dir, "ipsfm_config.json"), configJson);
+        licenses.DataDirectoryOverride ??= TestSupport.TempDir();
+        licenses.Fingerprints.Override ??= () => TestSupport.Machine("this-pc");
+        var monitor = new MonitorService(Path.Combine(dir, "ipsfm_config.json"), licenses);
+        var server = new DashboardServer(monitor);
+        server.Start(TestSupport.FreeTcpPort());
+        return (monitor, server);
+    }
+
+    [Fact]
+    public void UnlicensedServerAnswersLicenceAndGuardsRequests()
+    {
+        var (_, server) = Start(new LicenseService());
+        using var _ = server;
+        var port = server.Port;
+
+        Assert.Equal((200, """{"service":"ipsfm-dashboard"}"""), TestSupport.Http(port, "GET", "/api/ping"));
+        var (status, body) = TestSupport.Http(port, "GET", "/api/license");
+        Assert.Equal(200, status);
+        using var lic = JsonDocument.Parse(body);
+        Assert.False(lic.RootElement.GetProperty("ok").GetBoolean());
+        Assert.Equal("missing", lic.RootElement.GetProperty("code").GetString());
+        Assert.StartsWith("IPSFM1.", lic.RootElement.GetProperty("request_code").GetString());
+
+        Assert.Equal(403, TestSupport.Http(port, "GET", "/api/ping", host: "evil.example:" + port).status);
+        Assert.Equal(403, TestSupport.Http(port, "POST", "/api/refresh", "{}", origin: "http://evil.example").status);
+        Assert.Equal(415, TestSupport.Http(port, "POST", "/api/refresh", "{}", contentType: "text/plain").status);
+        Assert.Equal(400, TestSupport.Http(port, "POST", "/api/refresh", "{oops").status);
+        Assert.Contains("no license file", TestSupport.Http(port, "POST", "/api/scan/start", """{"range":"127.0.0.1"}""").body);
+        Assert.Equal(400, TestSupport.Http(port, "POST", "/api/config", """{"printers":[]}""").status);
+    }
+}
