@@ -25,8 +25,8 @@ public class DashboardTests
         using var _ = server;
         var port = server.Port;
 
-        Assert.Equal((200, """{"service":"ipsfm-dashboard"}"""), TestSupport.Http(port, "GET", "/api/ping"));
-        var (status, body) = TestSupport.Http(port, "GET", "/api/license");
+        Assert.Equal("""{"service":"ipsfm-dashboard"}""", TestSupport.Http(port, "GET", "/api/ping").body);
+        var (status, body, _) = TestSupport.Http(port, "GET", "/api/license");
         Assert.Equal(200, status);
         using var lic = JsonDocument.Parse(body);
         Assert.False(lic.RootElement.GetProperty("ok").GetBoolean());
@@ -39,5 +39,20 @@ public class DashboardTests
         Assert.Equal(400, TestSupport.Http(port, "POST", "/api/refresh", "{oops").status);
         Assert.Contains("no license file", TestSupport.Http(port, "POST", "/api/scan/start", """{"range":"127.0.0.1"}""").body);
         Assert.Equal(400, TestSupport.Http(port, "POST", "/api/config", """{"printers":[]}""").status);
+    }
+
+    [Fact]
+    public void ServesThePageAndItsArt()
+    {
+        var (_, server) = Start(new LicenseService());
+        using var _ = server;
+        foreach (var (path, type) in new[] { ("/", "text/html"), ("/favicon.ico", "image/x-icon"), ("/logo.png", "image/png") })
+        {
+            var (status, body, head) = TestSupport.Http(server.Port, "GET", path);
+            Assert.Equal(200, status);
+            Assert.Contains("Content-Type: " + type, head);
+            Assert.NotEmpty(body);
+        }
+        Assert.Contains("/api/status", TestSupport.Http(server.Port, "GET", "/").body);
     }
 }
