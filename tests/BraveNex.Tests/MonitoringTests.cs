@@ -17,6 +17,8 @@ public class MonitoringTests
         var (monitor, server) = DashboardTests.Start(new LicenseService { BypassForTests = true });
         using var _ = server;
         new Thread(monitor.Run) { IsBackground = true }.Start();
+        // Until the loop runs, WaitForPoll does not wait.
+        Assert.True(SpinWait.SpinUntil(() => monitor.LoopRunning, 5000));
         var port = server.Port;
 
         var printer = $$"""{"name":"Lab printer","host":"127.0.0.1","port":{{_printer.Port}},"version":"2c","community":"public","timeout":1,"retries":1}""";

@@ -119,6 +119,10 @@ internal sealed class ControlForm : Form
             Balloon("BraveNex Fleet Manager is running", "Right-click the tray icon to open the dashboard or exit.");
         }
 
+        // Supply events from a poll show as a tray balloon, posted from the poller to the UI thread.
+        var ui = SynchronizationContext.Current!;
+        _monitor.Notifier = (title, text) => ui.Post(_ => Balloon(title, text), null);
+
         // Stop cleanly on logoff/shutdown instead of dying mid-operation.
         Microsoft.Win32.SystemEvents.SessionEnding += (_, _) =>
         {
@@ -251,6 +255,8 @@ internal sealed class ControlForm : Form
         // _stopServer a second time.
         try { Close(); }
         catch { }
+        // Started hidden and never shown, the form has no handle for Close to end the message loop with.
+        if (!IsHandleCreated) Application.ExitThread();
     }
 
     private void Balloon(string title, string text)
