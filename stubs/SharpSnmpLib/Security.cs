@@ -194,6 +194,8 @@ public class AESPrivacyProvider : IPrivacyProvider
 
     protected AESPrivacyProvider(OctetString password, IAuthenticationProvider auth, int keyBytes)
     {
+        // The key comes from the authentication hash; without one it could never reach keyBytes.
+        if (auth.DigestLength == 0) throw new ArgumentException("SNMPv3 privacy needs an auth protocol and auth password");
         _password = password;
         AuthenticationProvider = auth;
         _keyBytes = keyBytes;

@@ -43,6 +43,7 @@ public class SnmpV3Tests
     // net-snmp drops a request it cannot decrypt (no decryptionError report), so the printer looks silent.
     [InlineData("v3shaaes", "authpass1", "wrong-priv", "(Printer is on the network but did not answer SNMP|No response)")]
     [InlineData("nobody", "authpass1", "privpass1", "SNMPv3 user 'nobody' is not known to the printer")]
+    [InlineData("v3shaaes", "", "privpass1", "Configuration error: SNMPv3 privacy needs an auth protocol")]
     public void WrongCredentialsGiveTheCodesMessages(string user, string authKey, string privKey, string message)
     {
         var report = new SnmpPrinterClient().Query(V3(user, authKey: authKey, privKey: privKey));
