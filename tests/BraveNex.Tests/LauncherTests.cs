@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Reflection;
 using System.Windows.Forms;
@@ -14,13 +15,25 @@ public class LauncherTests
     private readonly PrinterStandIn _printer;
     public LauncherTests(PrinterStandIn printer) => _printer = printer;
 
+    // Mono posts every WinForms SynchronizationContext.Post through one control made on the first
+    // UI thread, so the tests share one UI thread that lives as long as the run, as the program has.
+    private static readonly BlockingCollection<Action> UiWork = StartUiThread();
+
+    private static BlockingCollection<Action> StartUiThread()
+    {
+        var work = new BlockingCollection<Action>();
+        var thread = new Thread(() => { foreach (var body in work.GetConsumingEnumerable()) body(); }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return work;
+    }
+
     private static void OnUiThread(Action body)
     {
         Exception? failure = null;
-        var thread = new Thread(() => { try { body(); } catch (Exception ex) { failure = ex; } });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
+        using var done = new ManualResetEventSlim();
+        UiWork.Add(() => { try { body(); } catch (Exception ex) { failure = ex; } finally { done.Set(); } });
+        done.Wait();
         if (failure != null) throw new Exception("UI thread failed: " + failure.Message, failure);
     }
 
@@ -44,6 +57,20 @@ public class LauncherTests
             var form = new ControlForm(monitor, server, () => { }, false);
             Assert.Contains(form.Controls.OfType<Label>(), l => l.Text == "Not licensed yet - click License... to get your request code.");
             Assert.Contains(form.Controls.OfType<Label>(), l => l.Text == "Running at " + server.Url);
+            form.ExitApp("test");
+        });
+    }
+
+    [Fact]
+    public void SecondLaunchShowsAWindowStartedInTheTray()
+    {
+        var (monitor, server) = DashboardTests.Start(new LicenseService());
+        using var _ = server;
+        OnUiThread(() =>
+        {
+            var form = new ControlForm(monitor, server, () => { }, true);
+            Task.Run(() => form.ActivateFromSecondInstance(false)).Wait();
+            Assert.True(PumpUntil(() => form.Visible), "window not shown");
             form.ExitApp("test");
         });
     }

@@ -117,6 +117,8 @@ internal sealed class ControlForm : Form
             Opacity = 0;
             _balloonShown = true;
             Balloon("BraveNex Fleet Manager is running", "Right-click the tray icon to open the dashboard or exit.");
+            // Never shown, the form would get no handle, and a second launch's BeginInvoke needs one.
+            CreateHandle();
         }
 
         // Supply events from a poll show as a tray balloon, posted from the poller to the UI thread.
@@ -255,8 +257,6 @@ internal sealed class ControlForm : Form
         // _stopServer a second time.
         try { Close(); }
         catch { }
-        // Started hidden and never shown, the form has no handle for Close to end the message loop with.
-        if (!IsHandleCreated) Application.ExitThread();
     }
 
     private void Balloon(string title, string text)
