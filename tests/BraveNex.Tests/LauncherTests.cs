@@ -8,7 +8,7 @@ using BraveNex.FleetManager;
 
 namespace BraveNex.Tests;
 
-/// <summary>The launcher's windows, on a UI thread of their own as the program runs them (under Xvfb).</summary>
+/// <summary>The launcher's windows, on one UI thread as the program runs them (under Xvfb).</summary>
 [Collection("printer")]
 public class LauncherTests
 {
