@@ -6,22 +6,24 @@ namespace BraveNex.Tests;
 
 public class DashboardTests
 {
-    internal static (MonitorService monitor, DashboardServer server) Start(LicenseService licenses, string? configJson = null)
+    internal static (MonitorService monitor, DashboardServer server) Start(LicenseService licenses, string? configJson = null,
+        Action? onQuit = null)
     {
         var dir = TestSupport.TempDir();
         if (configJson != null) File.WriteAllText(Path.Combine(dir, "ipsfm_config.json"), configJson);
         licenses.DataDirectoryOverride ??= TestSupport.TempDir();
         licenses.Fingerprints.Override ??= () => TestSupport.Machine("this-pc");
         var monitor = new MonitorService(Path.Combine(dir, "ipsfm_config.json"), licenses);
-        var server = new DashboardServer(monitor);
+        var server = new DashboardServer(monitor, onQuit);
         server.Start(TestSupport.FreeTcpPort());
         return (monitor, server);
     }
 
     [Fact]
-    public void UnlicensedServerAnswersLicenceAndGuardsRequests()
+    public void UnlicensedServerAnswersLicenceGuardsRequestsAndQuits()
     {
-        var (_, server) = Start(new LicenseService());
+        using var quit = new ManualResetEventSlim(false);
+        var (_, server) = Start(new LicenseService(), onQuit: () => quit.Set());
         using var _ = server;
         var port = server.Port;
 
@@ -39,6 +41,11 @@ public class DashboardTests
         Assert.Equal(400, TestSupport.Http(port, "POST", "/api/refresh", "{oops").status);
         Assert.Contains("no license file", TestSupport.Http(port, "POST", "/api/scan/start", """{"range":"127.0.0.1"}""").body);
         Assert.Equal(400, TestSupport.Http(port, "POST", "/api/config", """{"printers":[]}""").status);
+
+        Assert.Equal(415, TestSupport.Http(port, "POST", "/api/shutdown", "{}", contentType: "text/plain").status);
+        Assert.False(quit.Wait(500));
+        Assert.Equal("""{"ok":true}""", TestSupport.Http(port, "POST", "/api/shutdown", "{}").body);
+        Assert.True(quit.Wait(5000));
     }
 
     [Fact]
