@@ -1,4 +1,7 @@
+using System.Net;
+using System.Net.Sockets;
 using BraveNex.Core.Snmp;
+using Lextm.SharpSnmpLib;
 
 namespace BraveNex.Tests;
 
@@ -41,6 +44,33 @@ public class SnmpTests
         // takes longer than the code's 200 ms TCP check on a busy machine.
         Assert.Matches("did not answer SNMP on UDP " + silent.Port + "|^No response: printer is offline", reports[0].Error);
         Assert.True(reports[1].Ok);
+    }
+
+    [Fact]
+    public void ALateReplyToATimedOutGetIsNotTakenForTheNextOne()
+    {
+        // A relay in front of the printer holds the first request until the second comes, then
+        // passes both on and sends both replies back, the late one first.
+        using var relay = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        using var agent = new UdpClient();
+        agent.Connect(IPAddress.Loopback, _printer.Port);
+        var relaying = Task.Run(() =>
+        {
+            IPEndPoint? client = null;
+            foreach (var request in new[] { relay.Receive(ref client), relay.Receive(ref client) })
+            {
+                agent.Send(request, request.Length);
+                IPEndPoint? from = null;
+                var reply = agent.Receive(ref from);
+                relay.Send(reply, reply.Length, client);
+            }
+        });
+        using var session = new SnmpSession(_printer.Printer(), (IPEndPoint)relay.Client.LocalEndPoint, VersionCode.V2,
+            new OctetString("public"), null, null, 300, 1, new SnmpPacketLog());
+
+        Assert.Equal("timeout", Assert.Throws<SnmpQueryException>(() => session.Get("1.3.6.1.2.1.1.1.0")).Message);
+        Assert.Equal("BNX0001234", session.Get("1.3.6.1.2.1.43.5.1.1.17.1"));
+        relaying.Wait();
     }
 
     [Fact]

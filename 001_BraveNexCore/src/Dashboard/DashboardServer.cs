@@ -308,8 +308,8 @@ namespace BraveNex.Core.Dashboard
                             throw new System.ArgumentException("printer is required");
                         // The single printer is wrapped in a one-element array so MergeSecrets can
                         // be reused, and only its first result is queried.
-                        var merged = FleetConfigStore.MergeSecrets(_monitor.Config.Printers,
-                            JsonDocument.Parse("[" + pe.GetRawText() + "]").RootElement);
+                        using var printerDoc = JsonDocument.Parse("[" + pe.GetRawText() + "]");
+                        var merged = FleetConfigStore.MergeSecrets(_monitor.Config.Printers, printerDoc.RootElement);
                         _monitor.ApplyDiagnostics();
                         var report = _monitor.Queries.Query(merged[0], _monitor.Config.Thresholds);
                         WriteJson(stream, 200, report);

@@ -60,6 +60,8 @@ public static class ScanDeduper
             }
             else if (serial is not null && seenSerials.Contains(serial))
             {
+                // A serial repeated within the scan keeps only its first row.
+                if (addedResultSerials.Contains(serial)) continue;
                 hit.AlreadyAdded = true;
                 hit.AlreadyAddedBy = "serial";
             }

@@ -306,9 +306,9 @@ public sealed class SnmpPrinterClient : IPrinterQuery
         {
             result.HttpOpen = h.Http;
             result.HttpsOpen = h.Https;
-            // Reused cached hints are written back with the current time as well, so a host that
-            // keeps answering keeps its entry fresh without a new probe.
-            _webHints[hostKey] = (h, DateTime.UtcNow.Ticks);
+            // Only probed hints are stamped; reused cached hints keep their probe time, so they
+            // expire WebHintTtl after that probe.
+            if (webTask is not null) _webHints[hostKey] = (h, DateTime.UtcNow.Ticks);
         }
         else if (haveFreshWeb)
         {

@@ -463,7 +463,7 @@ public sealed class SnmpSession : IDisposable
     }
 
     /// <summary>v1/v2c path: persistent UDP client; a receive timeout is recorded as a timeout observation.
-    /// Leftover datagrams are drained before each send.</summary>
+    /// Leftover datagrams are drained before each send, and replies to another request ID are skipped.</summary>
     private ISnmpMessage ExchangeUdp(ISnmpMessage request, int timeoutMs, string purpose)
     {
         var sendBytes = request.ToBytes();
@@ -493,7 +493,9 @@ public sealed class SnmpSession : IDisposable
         IPEndPoint? remote = null;
         try
         {
-            datagram = _udp.Receive(ref remote);
+            // A late reply to an earlier, timed-out request can still come in after the drain.
+            do datagram = _udp.Receive(ref remote);
+            while (AnswersAnotherRequest(datagram, requestId));
         }
         catch (SocketException ex) when (ex.SocketErrorCode is SocketError.WouldBlock or SocketError.TimedOut)
         {
@@ -536,6 +538,17 @@ public sealed class SnmpSession : IDisposable
         var datagramMessage = datagramMessages[0];
         _log?.Add(SnmpPacketLog.FromMessage("recv", datagramMessage, datagram, (int)sw.ElapsedMilliseconds, "ok", null));
         return datagramMessage;
+    }
+
+    /// <summary>True when the datagram is a reply to another request; a malformed one is left to the caller.</summary>
+    private bool AnswersAnotherRequest(byte[] datagram, int requestId)
+    {
+        try
+        {
+            var messages = MessageFactory.ParseMessages(datagram, _registry);
+            return messages.Count > 0 && messages[0].Pdu().RequestId.ToInt32() != requestId;
+        }
+        catch { return false; }
     }
 
     /// <summary>Drain leftover datagrams from the channel: stale replies from a previous request.</summary>
