@@ -76,6 +76,20 @@ public class LauncherTests
     }
 
     [Fact]
+    public void WebQuitOfAWindowStartedInTheTrayRunsOnTheUiThread()
+    {
+        var (monitor, server) = DashboardTests.Start(new LicenseService());
+        using var _ = server;
+        OnUiThread(() =>
+        {
+            var form = new ControlForm(monitor, server, () => { }, true);
+            Task.Run(() => form.PostExit()).Wait();
+            Assert.False(form.IsDisposed, "exit ran on the server's thread");
+            Assert.True(PumpUntil(() => form.IsDisposed), "no exit");
+        });
+    }
+
+    [Fact]
     public void LowSupplyAfterAPollRaisesATrayBalloon()
     {
         var (monitor, server) = DashboardTests.Start(new LicenseService { BypassForTests = true },
