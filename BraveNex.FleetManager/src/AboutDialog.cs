@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using BraveNex.Core;
 
 namespace BraveNex;
 
@@ -29,7 +30,7 @@ internal static class AboutDialog
             // Icon is optional.
         }
         form.Controls.Add(new Label { Text = title, Font = new Font("Segoe UI", 12F, FontStyle.Bold), Location = new Point(16, 16), Size = new Size(388, 24) });
-        form.Controls.Add(new Label { Text = "Version 3.9.0", Location = new Point(16, 44), Size = new Size(388, 20) });
+        form.Controls.Add(new Label { Text = $"Version {AppVersion.Current}", Location = new Point(16, 44), Size = new Size(388, 20) });
         form.Controls.Add(new Label { Text = "Created by Example Software", Location = new Point(16, 76), Size = new Size(388, 20) });
         form.Controls.Add(new Label { Text = "© 2026 Example Software. All rights reserved.", Location = new Point(16, 96), Size = new Size(388, 20) });
         var link = new LinkLabel { Text = "https://www.software-vendor.example", Location = new Point(16, 120), AutoSize = true };

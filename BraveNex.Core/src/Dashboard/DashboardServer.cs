@@ -247,7 +247,7 @@ namespace BraveNex.Core.Dashboard
                     WriteJson(stream, 200, PublicConfigJson());
                     break;
                 case "/api/ping":
-                    WriteJson(stream, 200, new { service = "ipsfm-dashboard" });
+                    WriteJson(stream, 200, new { service = AppVersion.AppId });
                     break;
                 case "/api/license":
                     // Any failure here is answered as a 500 carrying the exception message.
@@ -539,7 +539,7 @@ namespace BraveNex.Core.Dashboard
             sb.Append("X-Frame-Options: DENY\r\n");
             // every script/style/image in the app is first-party; nothing may frame it
             sb.Append("Content-Security-Policy: default-src 'self'; style-src 'self' 'unsafe-inline'; script-src 'self' 'unsafe-inline'; img-src 'self' data:; frame-ancestors 'none'\r\n");
-            sb.Append("Server: BraveNexFleetManager/").Append("3.9.0").Append("\r\n");
+            sb.Append("Server: BraveNexFleetManager/").Append(AppVersion.Current).Append("\r\n");
             // Each connection serves exactly one request, and the handler disposes the client once
             // it returns.
             sb.Append("Connection: close\r\n\r\n");

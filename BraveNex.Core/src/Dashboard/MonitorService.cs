@@ -195,8 +195,8 @@ public sealed class MonitorService {
         var copy = ClonePrinter(p);
         // Non-empty keys are replaced with a fixed marker so secrets never reach the UI. Empty
         // keys stay empty.
-        if (copy.AuthKey.Length > 0) copy.AuthKey = "__unchanged__";
-        if (copy.PrivKey.Length > 0) copy.PrivKey = "__unchanged__";
+        if (copy.AuthKey.Length > 0) copy.AuthKey = FleetConfigStore.SecretPlaceholder;
+        if (copy.PrivKey.Length > 0) copy.PrivKey = FleetConfigStore.SecretPlaceholder;
         return copy;
     }
 
@@ -594,8 +594,8 @@ public sealed class MonitorService {
             ["offline"] = results.Count(r => !r.Ok),
         };
         return new Dictionary<string, object?> {
-            ["app"] = "ipsfm-dashboard",
-            ["version"] = "3.9.0",
+            ["app"] = AppVersion.AppId,
+            ["version"] = AppVersion.Current,
             ["printers"] = results,
             ["configured"] = cfg.Printers.Count,
             ["names"] = cfg.Printers.Select(p => string.IsNullOrEmpty(p.Name) ? p.Host : p.Name).ToList(),
@@ -610,7 +610,7 @@ public sealed class MonitorService {
             ["config_path"] = ConfigPath,
             ["license"] = lic,
             ["summary"] = summary,
-            ["device_cap"] = 250,
+            ["device_cap"] = AppVersion.DeviceCap,
         };
     }
 

@@ -132,7 +132,7 @@ public sealed class SnmpPrinterClient : IPrinterQuery
             // Detected by description text or by the enterprise OID prefix, whichever the printer
             // reports.
             var isKm = sysDescr.Contains("KONICA MINOLTA", StringComparison.OrdinalIgnoreCase) ||
-                       sysObjectId.StartsWith("1.3.6.1.4.1.18334.", StringComparison.Ordinal);
+                       sysObjectId.StartsWith(SupplyCatalog.KmEnterprisePrefix, StringComparison.Ordinal);
             info["is_konica_minolta"] = isKm;
             // Model prefers km_model, then hr_device_descr, then the system description.
             info["model"] = info.GetValueOrDefault("km_model") as string
@@ -148,31 +148,31 @@ public sealed class SnmpPrinterClient : IPrinterQuery
                 {
                     foreach (var (code, col) in SupplyCatalog.SupplyColumns)
                     {
-                        var baseOid = $"1.3.6.1.2.1.43.11.1.1.{code}";
+                        var baseOid = $"{SupplyCatalog.SuppliesTable}.{code}";
                         MergeSupplyWalk(suppliesRows, session.Walk(baseOid), col);
                     }
                 }
                 else
                 {
-                    MergeSupplyWalk(suppliesRows, session.Walk("1.3.6.1.2.1.43.11.1.1"), null);
+                    MergeSupplyWalk(suppliesRows, session.Walk(SupplyCatalog.SuppliesTable), null);
                 }
             }
             catch (SnmpQueryException ex)
                 when (ex.Message is "timeout" or "tooBig" || ex.Message.StartsWith("malformed", StringComparison.Ordinal))
             {
-                var detail = DescribeWalkFailure(diagnosticLog, "1.3.6.1.2.1.43.11.1.1", ex.Message);
+                var detail = DescribeWalkFailure(diagnosticLog, SupplyCatalog.SuppliesTable, ex.Message);
                 throw new SnmpQueryException("Printer stopped responding while reading supplies." + detail);
             }
 
             Dictionary<string, object?> colRows;
             try
             {
-                colRows = session.Walk("1.3.6.1.2.1.43.12.1.1.4");
+                colRows = session.Walk(SupplyCatalog.ColorantValue);
             }
             catch (SnmpQueryException ex)
                 when (ex.Message is "timeout" or "tooBig" || ex.Message.StartsWith("malformed", StringComparison.Ordinal))
             {
-                var detail = DescribeWalkFailure(diagnosticLog, "1.3.6.1.2.1.43.12.1.1.4", ex.Message);
+                var detail = DescribeWalkFailure(diagnosticLog, SupplyCatalog.ColorantValue, ex.Message);
                 throw new SnmpQueryException("Printer stopped responding while reading supplies." + detail);
             }
             var colorants = new Dictionary<(int dev, int ent), string>();

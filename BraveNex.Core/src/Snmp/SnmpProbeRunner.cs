@@ -78,7 +78,7 @@ public static class SnmpProbeRunner
             {
                 using var session = SnmpPrinterClient.OpenSession(pc, log);
 
-                tee.WriteLine("BraveNex SNMP probe  v3.9.0");
+                tee.WriteLine($"BraveNex SNMP probe  v{AppVersion.Current}");
                 WriteCredits(tee);
                 tee.WriteLine($"Target {pc.Host}:{pc.Port}  SNMP v{pc.Version}  community '{pc.Community}'  timeout {pc.Timeout}s  retries {pc.Retries}");
                 tee.WriteLine();
@@ -107,32 +107,32 @@ public static class SnmpProbeRunner
 
                 tee.WriteLine();
                 tee.WriteLine("== 2) Supplies walk  1.3.6.1.2.1.43.11.1.1  (GETBULK then GETNEXT) ==");
-                const string root = "1.3.6.1.2.1.43.11.1.1";
+                const string root = SupplyCatalog.SuppliesTable;
 
                 // GETBULK does not exist in SNMPv1, so it is skipped and bulkErr stays null.
                 if (pc.Version != "1")
                 {
                     try
                     {
-                        bulkRows = session.WalkBulkOnly(root, 5);
-                        tee.WriteLine($"  GETBULK max-repetitions={5}: {bulkRows.Count} varbind(s).");
+                        bulkRows = session.WalkBulkOnly(root, SnmpWalkPolicy.DefaultMaxRepetitions);
+                        tee.WriteLine($"  GETBULK max-repetitions={SnmpWalkPolicy.DefaultMaxRepetitions}: {bulkRows.Count} varbind(s).");
                     }
                     catch (Exception ex)
                     {
                         bulkErr = ex.Message;
-                        tee.WriteLine($"  GETBULK max-repetitions={5}: FAILED: {ex.Message}");
+                        tee.WriteLine($"  GETBULK max-repetitions={SnmpWalkPolicy.DefaultMaxRepetitions}: FAILED: {ex.Message}");
                         // Retry once with a smaller max-repetitions. If the retry succeeds,
                         // bulkErr is cleared, so the summary treats GETBULK as having worked.
                         try
                         {
-                            bulkRows = session.WalkBulkOnly(root, 2);
+                            bulkRows = session.WalkBulkOnly(root, SnmpWalkPolicy.FallbackMaxRepetitions);
                             bulkErr = null;
-                            tee.WriteLine($"  GETBULK max-repetitions={2}: {bulkRows.Count} varbind(s).");
+                            tee.WriteLine($"  GETBULK max-repetitions={SnmpWalkPolicy.FallbackMaxRepetitions}: {bulkRows.Count} varbind(s).");
                         }
                         catch (Exception ex2)
                         {
                             bulkErr = ex2.Message;
-                            tee.WriteLine($"  GETBULK max-repetitions={2}: FAILED: {ex2.Message}");
+                            tee.WriteLine($"  GETBULK max-repetitions={SnmpWalkPolicy.FallbackMaxRepetitions}: FAILED: {ex2.Message}");
                         }
                     }
                 }
@@ -332,8 +332,8 @@ public static class SnmpProbeRunner
 
     private static void WriteCredits(TextWriter tee)
     {
-        tee.WriteLine("Created by Soltania Wellavel");
-        tee.WriteLine("© 2026 Soltania Wellavel. All rights reserved.");
+        tee.WriteLine(AppVersion.CreatedBy);
+        tee.WriteLine(AppVersion.Copyright);
         tee.WriteLine("https://npwellavel.example");
         tee.WriteLine();
     }

@@ -188,7 +188,7 @@ public sealed class SnmpSession : IDisposable
     {
         if (Version == VersionCode.V1)
         {
-            LastStrategy = "getnext-v1";
+            LastStrategy = SnmpWalkStrategy.GetNextV1;
             // v1 has no GETBULK, so GETNEXT is the only strategy and always the preferred one.
             PreferredStrategy = LastStrategy;
             return WalkGetNext(baseOid, Version, _walkTimeoutMs, _attempts);
@@ -196,7 +196,7 @@ public sealed class SnmpSession : IDisposable
 
         if (!allowFallback)
         {
-            LastStrategy = "getnext";
+            LastStrategy = SnmpWalkStrategy.GetNext;
             return WalkGetNext(baseOid, Version, _walkTimeoutMs, _attempts);
         }
 
@@ -227,7 +227,7 @@ public sealed class SnmpSession : IDisposable
                 lastError = ex;
                 var strategyName = strategy.StartsWith("getbulk-", StringComparison.Ordinal)
                     ? $"GETBULK walk {baseOid} max-repetitions={strategy.Substring("getbulk-".Length)}"
-                    : strategy == "getnext-v1" ? $"GETNEXT walk {baseOid} (v1)" : $"GETNEXT walk {baseOid}";
+                    : strategy == SnmpWalkStrategy.GetNextV1 ? $"GETNEXT walk {baseOid} (v1)" : $"GETNEXT walk {baseOid}";
                 _log?.MarkFailure(strategyName, ex.Message == "tooBig" ? "agent reported tooBig" : "timeout (no response or truncated datagram)");
                 // Forget a failed preference so the next Walk starts from the default order.
                 if (isPreferred)
@@ -246,8 +246,8 @@ public sealed class SnmpSession : IDisposable
         // With a community-based session (v2c), GETNEXT sent as v1 is kept as a last resort. v3
         // has no such entry.
         var fullOrder = Version == VersionCode.V2
-            ? new[] { SnmpWalkStrategy.GetBulkDefault, SnmpWalkStrategy.GetBulkFallback, "getnext", "getnext-v1" }
-            : new[] { SnmpWalkStrategy.GetBulkDefault, SnmpWalkStrategy.GetBulkFallback, "getnext" };
+            ? new[] { SnmpWalkStrategy.GetBulkDefault, SnmpWalkStrategy.GetBulkFallback, SnmpWalkStrategy.GetNext, SnmpWalkStrategy.GetNextV1 }
+            : new[] { SnmpWalkStrategy.GetBulkDefault, SnmpWalkStrategy.GetBulkFallback, SnmpWalkStrategy.GetNext };
 
         // A remembered strategy is moved to the front only if it belongs to this version's order;
         // any other value set from outside is ignored.
@@ -259,9 +259,9 @@ public sealed class SnmpSession : IDisposable
 
     private Dictionary<string, object?> ExecuteStrategy(string strategy, string baseOid, int timeoutMs, int attempts)
     {
-        if (strategy == SnmpWalkStrategy.GetBulkDefault) return WalkBulk(baseOid, 5, timeoutMs, attempts);
-        if (strategy == SnmpWalkStrategy.GetBulkFallback) return WalkBulk(baseOid, 2, timeoutMs, attempts);
-        if (strategy == "getnext-v1") return WalkGetNext(baseOid, VersionCode.V1, timeoutMs, attempts);
+        if (strategy == SnmpWalkStrategy.GetBulkDefault) return WalkBulk(baseOid, SnmpWalkPolicy.DefaultMaxRepetitions, timeoutMs, attempts);
+        if (strategy == SnmpWalkStrategy.GetBulkFallback) return WalkBulk(baseOid, SnmpWalkPolicy.FallbackMaxRepetitions, timeoutMs, attempts);
+        if (strategy == SnmpWalkStrategy.GetNextV1) return WalkGetNext(baseOid, VersionCode.V1, timeoutMs, attempts);
         // Any strategy name not matched above, including "getnext", walks with the session's
         // version.
         return WalkGetNext(baseOid, Version, timeoutMs, attempts);
@@ -280,7 +280,7 @@ public sealed class SnmpSession : IDisposable
     public Dictionary<string, object?> WalkGetNextOnly(string baseOid)
     {
         var result = WalkGetNext(baseOid, Version, _walkTimeoutMs, _attempts);
-        LastStrategy = Version == VersionCode.V1 ? "getnext-v1" : "getnext";
+        LastStrategy = Version == VersionCode.V1 ? SnmpWalkStrategy.GetNextV1 : SnmpWalkStrategy.GetNext;
         return result;
     }
 

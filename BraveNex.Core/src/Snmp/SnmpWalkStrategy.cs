@@ -15,6 +15,6 @@ public static class SnmpWalkStrategy
     /// <summary>
     /// Reads as "getbulk-5"; the invariant culture keeps the label the same on every machine.
     /// </summary>
-    public static readonly string GetBulkDefault = "getbulk-" + 5.ToString(CultureInfo.InvariantCulture);
-    public static readonly string GetBulkFallback = "getbulk-" + 2.ToString(CultureInfo.InvariantCulture);
+    public static readonly string GetBulkDefault = "getbulk-" + SnmpWalkPolicy.DefaultMaxRepetitions.ToString(CultureInfo.InvariantCulture);
+    public static readonly string GetBulkFallback = "getbulk-" + SnmpWalkPolicy.FallbackMaxRepetitions.ToString(CultureInfo.InvariantCulture);
 }
