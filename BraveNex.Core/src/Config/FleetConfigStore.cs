@@ -245,7 +245,7 @@ public static class FleetConfigStore
     {
         if (printersArray.ValueKind != JsonValueKind.Array)
         {
-            throw new System.ArgumentException("printers must be a list");
+            throw new ArgumentException("printers must be a list");
         }
 
         // A copy of the previous list, indexed by _orig position.
@@ -263,7 +263,7 @@ public static class FleetConfigStore
         {
             if (entry.ValueKind != JsonValueKind.Object)
             {
-                throw new System.ArgumentException("printer entry must be an object");
+                throw new ArgumentException("printer entry must be an object");
             }
 
             PrinterConfig? orig = null;
@@ -315,12 +315,12 @@ public static class FleetConfigStore
     {
         if (!(0 <= th.EmptyPct && th.EmptyPct < th.LowPct && th.LowPct <= 100))
         {
-            throw new System.ArgumentException(
+            throw new ArgumentException(
                 "thresholds: need 0 <= empty % < low % <= 100");
         }
         if (!(0 < th.WasteWarnPct && th.WasteWarnPct < th.WasteFullPct && th.WasteFullPct <= 100))
         {
-            throw new System.ArgumentException(
+            throw new ArgumentException(
                 "thresholds: need 0 < waste nearly-full % < waste full % <= 100");
         }
     }

@@ -80,7 +80,7 @@ namespace BraveNex.Core.Dashboard
                 }
             }
             if (listener == null)
-                throw new System.IO.IOException($"Could not open a local port between {preferredPort} and {preferredPort + 19}.");
+                throw new IOException($"Could not open a local port between {preferredPort} and {preferredPort + 19}.");
 
             _listener = listener;
             // The port is read back from the bound endpoint rather than from the loop variable, so
@@ -165,7 +165,7 @@ namespace BraveNex.Core.Dashboard
             // A missing, non-numeric or negative Content-Length gives 0, and no body is read.
             // Anything above 1,000,000 is capped, so the rest of a larger body stays unread and
             // the truncated JSON will usually fail to parse with a 400.
-            var body = contentLength > 0 ? ReadExact(stream, contentLength) : System.Array.Empty<byte>();
+            var body = contentLength > 0 ? ReadExact(stream, contentLength) : Array.Empty<byte>();
 
             // --- validate before dispatch -------------------------------------
             if (!AllowedHost(hdrs.GetValueOrDefault("Host")))
@@ -252,14 +252,14 @@ namespace BraveNex.Core.Dashboard
                 case "/api/license":
                     // Any failure here is answered as a 500 carrying the exception message.
                     try { WriteJson(stream, 200, _monitor.LicensePublic()); }
-                    catch (System.Exception ex) { WriteJson(stream, 500, new { error = ex.Message }); }
+                    catch (Exception ex) { WriteJson(stream, 500, new { error = ex.Message }); }
                     break;
                 case "/api/request-code":
                     try { var cached = _monitor.RequestCodeCached;
                           var info = _monitor.RequestInfo();
                           WriteJson(stream, 200, new { requestCode = info.RequestCode, vm = info.Vm,
                               vmReason = info.VmReason, components = info.Components, cached });
-                    } catch (System.Exception ex) { WriteJson(stream, 500, new { error = ex.Message }); }
+                    } catch (Exception ex) { WriteJson(stream, 500, new { error = ex.Message }); }
                     break;
                 case "/api/scan/defaults":
                     WriteJson(stream, 200, ScanDefaults());
@@ -286,7 +286,7 @@ namespace BraveNex.Core.Dashboard
                     {
                         var before = _monitor.RefreshNow();
                         // This request can block for up to three minutes before it replies.
-                        _monitor.WaitForPoll(before, System.TimeSpan.FromMinutes(3));
+                        _monitor.WaitForPoll(before, TimeSpan.FromMinutes(3));
                         WriteJson(stream, 200, new { ok = true });
                         break;
                     }
@@ -294,7 +294,7 @@ namespace BraveNex.Core.Dashboard
                     {
                         var cfg = _monitor.SaveConfig(body);
                         // wait for the poll this queued, so the caller's status reflects it
-                        _monitor.WaitForPoll(_monitor.LastRefreshRequest, System.TimeSpan.FromMinutes(3));
+                        _monitor.WaitForPoll(_monitor.LastRefreshRequest, TimeSpan.FromMinutes(3));
                         WriteJson(stream, 200, ConfigToAnonymous(cfg));
                         break;
                     }
@@ -305,7 +305,7 @@ namespace BraveNex.Core.Dashboard
                         // gets 400 whatever it sends.
                         if (lic == null) { WriteJson(stream, 400, new { error = _monitor.LicenseError ?? "license required" }); break; }
                         if (!body.TryGetProperty("printer", out var pe))
-                            throw new System.ArgumentException("printer is required");
+                            throw new ArgumentException("printer is required");
                         // The single printer is wrapped in a one-element array so MergeSecrets can
                         // be reused, and only its first result is queried.
                         using var printerDoc = JsonDocument.Parse("[" + pe.GetRawText() + "]");
@@ -365,9 +365,9 @@ namespace BraveNex.Core.Dashboard
                         break;
                 }
             }
-            catch (System.ArgumentException ex)
+            catch (ArgumentException ex)
             { WriteJson(stream, 400, new { error = ex.Message }); }
-            catch (System.Exception ex) when (ex is System.InvalidOperationException or System.FormatException)
+            catch (Exception ex) when (ex is InvalidOperationException or FormatException)
             { WriteJson(stream, 400, new { error = ex.Message }); }
         }
 
@@ -460,14 +460,14 @@ namespace BraveNex.Core.Dashboard
             var q = target.IndexOf('?');
             if (q >= 0) query = target[(q + 1)..];
             var name = "";
-            foreach (var pair in query.Split('&', System.StringSplitOptions.RemoveEmptyEntries))
+            foreach (var pair in query.Split('&', StringSplitOptions.RemoveEmptyEntries))
             {
                 var kv = pair.Split('=', 2);
                 if (kv.Length == 2 && kv[0] == "name")
-                    name = System.Uri.UnescapeDataString(kv[1].Replace('+', ' '));
+                    name = Uri.UnescapeDataString(kv[1].Replace('+', ' '));
             }
             // basename only — no ".." / directory separators, then the strict prefix pattern
-            var fileName = System.IO.Path.GetFileName(name);
+            var fileName = Path.GetFileName(name);
             // Any directory part makes fileName differ from name. For example, "snmp-trace-a1.log"
             // passes but "../snmp-trace-a1.log" and "logs/snmp-probe-x.log" do not.
             if (string.IsNullOrEmpty(fileName) || fileName != name ||
@@ -476,13 +476,13 @@ namespace BraveNex.Core.Dashboard
                 WriteJson(stream, 404, new { error = "log not found" });
                 return;
             }
-            var path = System.IO.Path.Combine(_monitor.SnmpLogDirectory, fileName);
-            if (!System.IO.File.Exists(path))
+            var path = Path.Combine(_monitor.SnmpLogDirectory, fileName);
+            if (!File.Exists(path))
             {
                 WriteJson(stream, 404, new { error = "log not found" });
                 return;
             }
-            var text = System.IO.File.ReadAllBytes(path);
+            var text = File.ReadAllBytes(path);
             WriteBytes(stream, 200, "text/plain; charset=utf-8", text);
         }
 

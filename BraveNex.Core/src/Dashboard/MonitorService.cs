@@ -444,7 +444,7 @@ public sealed class MonitorService {
             Backoff.RecordSuccess(key);
         } else {
             // A failed read keeps the last time the printer answered instead of clearing it.
-            report.LastSeen = previous?.LastSeen ?? null;
+            report.LastSeen = previous?.LastSeen;
             report.ConsecutiveFailures = Backoff.RecordFailure(key, now);
         }
         return report;

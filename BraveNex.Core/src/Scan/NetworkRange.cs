@@ -79,7 +79,7 @@ public static class NetworkRange
         {
             if (ni.OperationalStatus != OperationalStatus.Up) continue;
             if (ni.NetworkInterfaceType is NetworkInterfaceType.Loopback or NetworkInterfaceType.Tunnel) continue;
-            System.Net.NetworkInformation.UnicastIPAddressInformationCollection ipProps;
+            UnicastIPAddressInformationCollection ipProps;
             try { ipProps = ni.GetIPProperties().UnicastAddresses; } catch { continue; }
             foreach (var ua in ipProps)
             {

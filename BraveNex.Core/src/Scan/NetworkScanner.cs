@@ -1,3 +1,5 @@
+using System.Net;
+
 namespace BraveNex.Core.Scan;
 
 /// <summary>
@@ -37,8 +39,8 @@ public sealed class NetworkScanner
         var parsed = NetworkRange.Parse(rangeText);
         // The size check runs before the empty check, so an oversized range reports its own
         // warning.
-        if (parsed.TooLarge) throw new System.ArgumentException(parsed.Warning ?? "That range is too large.");
-        if (parsed.Hosts.Count == 0) throw new System.ArgumentException("That range does not contain any IPv4 addresses to scan.");
+        if (parsed.TooLarge) throw new ArgumentException(parsed.Warning ?? "That range is too large.");
+        if (parsed.Hosts.Count == 0) throw new ArgumentException("That range does not contain any IPv4 addresses to scan.");
 
         // Normalised once here so every probe and every hit shares the same settings. Blank
         // community becomes "public", any version other than "1" or "2c" becomes "2c", a port
@@ -64,7 +66,7 @@ public sealed class NetworkScanner
 
         // The job is published before Task is set, so Current can briefly return a job whose Task
         // is still null.
-        job.Task = System.Threading.Tasks.Task.Run(() => Run(job));
+        job.Task = Task.Run(() => Run(job));
         return job;
     }
 
@@ -80,23 +82,23 @@ public sealed class NetworkScanner
     /// Build a progress snapshot, deduping hits against the caller's already-added printers (by host and,
     /// when provided, by normalized serial number).
     /// </summary>
-    public ScanProgress Status(System.Collections.Generic.IEnumerable<Snmp.PrinterConfig> existing, System.Collections.Generic.IEnumerable<string> existingSerials = null)
+    public ScanProgress Status(IEnumerable<Snmp.PrinterConfig> existing, IEnumerable<string> existingSerials = null)
     {
         lock (_lock)
         {
             // Before any scan has started, this reports finished with an empty list rather than
             // null.
-            if (_current == null) return new ScanProgress { Running = false, Done = true, Found = new System.Collections.Generic.List<ScanHit>() };
+            if (_current == null) return new ScanProgress { Running = false, Done = true, Found = new List<ScanHit>() };
             return _current.Snapshot(existing, existingSerials);
         }
     }
 
-    private async System.Threading.Tasks.Task Run(ScanJob job)
+    private async Task Run(ScanJob job)
     {
         // MaxConcurrency is read once, so changing it mid-scan does not affect a running job.
-        var gate = new System.Threading.SemaphoreSlim(MaxConcurrency);
+        var gate = new SemaphoreSlim(MaxConcurrency);
         var hosts = job.Parsed.Hosts;
-        var tasks = new System.Collections.Generic.List<System.Threading.Tasks.Task>(hosts.Count);
+        var tasks = new List<Task>(hosts.Count);
         try
         {
             foreach (var host in hosts)
@@ -108,12 +110,12 @@ public sealed class NetworkScanner
                 tasks.Add(ProbeOne(job, host, gate));
             }
 
-            await System.Threading.Tasks.Task.WhenAll(tasks).ConfigureAwait(false);
+            await Task.WhenAll(tasks).ConfigureAwait(false);
         }
-        catch (System.OperationCanceledException)
+        catch (OperationCanceledException)
         {
             // Cancelled mid-scan; in-flight probes will wind down.
-            try { await System.Threading.Tasks.Task.WhenAll(tasks).ConfigureAwait(false); } catch { }
+            try { await Task.WhenAll(tasks).ConfigureAwait(false); } catch { }
         }
         finally
         {
@@ -123,7 +125,7 @@ public sealed class NetworkScanner
         }
     }
 
-    private async System.Threading.Tasks.Task ProbeOne(ScanJob job, System.Net.IPAddress host, System.Threading.SemaphoreSlim gate)
+    private async Task ProbeOne(ScanJob job, IPAddress host, SemaphoreSlim gate)
     {
         try
         {
@@ -133,7 +135,7 @@ public sealed class NetworkScanner
             {
                 values = await _prober.ProbeAsync(host, job.Options, job.Token).ConfigureAwait(false);
             }
-            catch (System.OperationCanceledException)
+            catch (OperationCanceledException)
             {
                 // Cancellation goes to the outer handler. Any other failure counts the same as
                 // "not a printer".
@@ -149,7 +151,7 @@ public sealed class NetworkScanner
                 job.AddFound(PrinterIdentity.ToHit(values, job.Options));
             }
         }
-        catch (System.OperationCanceledException)
+        catch (OperationCanceledException)
         {
             // Ignore; scan is winding down.
         }

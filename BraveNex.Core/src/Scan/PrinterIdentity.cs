@@ -44,8 +44,8 @@ public static class PrinterIdentity
         if (t.StartsWith('.')) t = t[1..];
         // The "." guard keeps a type such as 1.3.6.1.2.1.25.3.1.50 from matching, while
         // 1.3.6.1.2.1.25.3.1.5.1 still matches.
-        return t.Equals(HrDevicePrinter, System.StringComparison.Ordinal)
-            || t.StartsWith(HrDevicePrinter + ".", System.StringComparison.Ordinal);
+        return t.Equals(HrDevicePrinter, StringComparison.Ordinal)
+            || t.StartsWith(HrDevicePrinter + ".", StringComparison.Ordinal);
     }
 
     /// <summary>Best short device name for the grid's IP/Name column.</summary>
@@ -81,7 +81,7 @@ public static class PrinterIdentity
             var trimmed = c.Trim();
             // Case-insensitive, so a device description "HP LaserJet" is skipped when the name is
             // "hp laserjet".
-            if (!string.Equals(trimmed, name, System.StringComparison.OrdinalIgnoreCase)) return trimmed;
+            if (!string.Equals(trimmed, name, StringComparison.OrdinalIgnoreCase)) return trimmed;
         }
 
         // Every candidate either matched the name or was blank. The description is shown anyway

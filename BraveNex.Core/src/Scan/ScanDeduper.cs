@@ -17,7 +17,7 @@ public static class ScanDeduper
         IEnumerable<Snmp.PrinterConfig> existing,
         IEnumerable<string> existingSerials = null)
     {
-        var seenIps = new HashSet<string>(System.StringComparer.Ordinal);
+        var seenIps = new HashSet<string>(StringComparer.Ordinal);
         foreach (var p in existing)
         {
             // Existing hosts are normalised the same way as hits so equal addresses compare equal.
@@ -27,7 +27,7 @@ public static class ScanDeduper
         }
 
         // Serials compare case-insensitively, both against the landscape and within the scan.
-        var seenSerials = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+        var seenSerials = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         if (existingSerials is not null)
         {
             foreach (var s in existingSerials)
@@ -38,8 +38,8 @@ public static class ScanDeduper
         }
 
         var result = new List<ScanHit>();
-        var addedResultIps = new HashSet<string>(System.StringComparer.Ordinal);
-        var addedResultSerials = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+        var addedResultIps = new HashSet<string>(StringComparer.Ordinal);
+        var addedResultSerials = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var h in found)
         {
             // Never mutate the caller's hits: they may still be pending in a live job.

@@ -7,6 +7,7 @@ using System.Security.Cryptography;
 using Lextm.SharpSnmpLib;
 using Lextm.SharpSnmpLib.Messaging;
 using Lextm.SharpSnmpLib.Security;
+using BraveNex.Core.Scan;
 
 namespace BraveNex.Core.Snmp;
 
@@ -21,7 +22,7 @@ public sealed class SnmpPrinterClient : IPrinterQuery
     private readonly ConcurrentDictionary<string, string> _walkProfiles = new(StringComparer.OrdinalIgnoreCase);
 
     // Web hints per host with the UTC ticks of the probe that produced them.
-    private readonly ConcurrentDictionary<string, (BraveNex.Core.Scan.PrinterWeb.Hints hints, long probedTicks)> _webHints =
+    private readonly ConcurrentDictionary<string, (PrinterWeb.Hints hints, long probedTicks)> _webHints =
         new(StringComparer.OrdinalIgnoreCase);
 
     public static readonly TimeSpan WebHintTtl = TimeSpan.FromMinutes(30);
@@ -50,7 +51,7 @@ public sealed class SnmpPrinterClient : IPrinterQuery
         // PERF: probe the printer's own HTTP/HTTPS port in PARALLEL with the SNMP walk instead of
         // serially after it. The web hints feed the WebUrl / HttpOpen / HttpsOpen fields. Within the
         // cache window ApplyWebHints reuses the cached hints instead of spawning a task.
-        Task<BraveNex.Core.Scan.PrinterWeb.Hints>? webTask = null;
+        Task<PrinterWeb.Hints>? webTask = null;
         var hostKey = pc.Host.Trim();
         var haveFreshWeb = TryGetFreshWebHints(hostKey, out var cachedHints);
         try
@@ -58,7 +59,7 @@ public sealed class SnmpPrinterClient : IPrinterQuery
             // The web probe starts before validation and the SNMP work so both run at the same
             // time; even if Validate throws, ApplyWebHints still collects this task.
             if (!haveFreshWeb)
-                webTask = BraveNex.Core.Scan.PrinterWeb.ProbeAsync(hostKey, 200);
+                webTask = PrinterWeb.ProbeAsync(hostKey, 200);
             pc.Validate();
             var endpoint = Resolve(pc);
             // Seconds to milliseconds, at least 1: 1.5 gives 1500 and 0 gives 1.
@@ -226,7 +227,7 @@ public sealed class SnmpPrinterClient : IPrinterQuery
             result.Ok = true;
             // Remember which walk strategy worked (sticky across refreshes).
             if (!DisableRefreshOptimizations && !string.IsNullOrEmpty(session.LastStrategy))
-                _walkProfiles[ProfileKey(pc)] = session.LastStrategy!;
+                _walkProfiles[ProfileKey(pc)] = session.LastStrategy;
             if (supplies.Count == 0)
             {
                 result.Error = "Printer answered SNMP but reported no supplies (Printer-MIB supplies table empty or not supported).";
@@ -266,7 +267,7 @@ public sealed class SnmpPrinterClient : IPrinterQuery
     }
 
     /// <summary>Cache hit inside the web-hint window (skip re-probing the host).</summary>
-    private bool TryGetFreshWebHints(string host, out BraveNex.Core.Scan.PrinterWeb.Hints hints)
+    private bool TryGetFreshWebHints(string host, out PrinterWeb.Hints hints)
     {
         // Entries count as fresh for WebHintTtl (30 minutes) after their probe.
         hints = default;
@@ -280,11 +281,11 @@ public sealed class SnmpPrinterClient : IPrinterQuery
     }
 
     /// <summary>Await the (already in-flight) parallel web probe, bounded; reuse cache when fresh.</summary>
-    private void ApplyWebHints(PrinterReport result, string hostKey, bool haveFreshWeb, BraveNex.Core.Scan.PrinterWeb.Hints cachedHints, Task<BraveNex.Core.Scan.PrinterWeb.Hints>? webTask)
+    private void ApplyWebHints(PrinterReport result, string hostKey, bool haveFreshWeb, PrinterWeb.Hints cachedHints, Task<PrinterWeb.Hints>? webTask)
     {
         // Failed reports always re-probe; successful ones reuse fresh cached hints.
         var needFreshWeb = !result.Ok;
-        BraveNex.Core.Scan.PrinterWeb.Hints? hints = null;
+        PrinterWeb.Hints? hints = null;
         if (haveFreshWeb && !needFreshWeb)
             hints = cachedHints;
         else
@@ -293,7 +294,7 @@ public sealed class SnmpPrinterClient : IPrinterQuery
             {
                 // When the cache was fresh no probe was started in Query, so a failed report
                 // starts one here.
-                webTask ??= BraveNex.Core.Scan.PrinterWeb.ProbeAsync(hostKey, 200);
+                webTask ??= PrinterWeb.ProbeAsync(hostKey, 200);
                 // Bounded to 400 ms; a probe that times out or faults leaves hints null and falls
                 // through to the cached values, if any.
                 if (webTask.Wait(TimeSpan.FromMilliseconds(400)) && webTask.Status == TaskStatus.RanToCompletion)
@@ -316,7 +317,7 @@ public sealed class SnmpPrinterClient : IPrinterQuery
             result.HttpsOpen = cachedHints.Https;
         }
         // Built even without hints, from whatever HttpOpen and HttpsOpen now hold.
-        result.WebUrl = BraveNex.Core.Scan.PrinterWeb.Url(result.Host, result.HttpOpen, result.HttpsOpen);
+        result.WebUrl = PrinterWeb.Url(result.Host, result.HttpOpen, result.HttpsOpen);
     }
 
     public List<PrinterReport> QueryMany(IReadOnlyList<PrinterConfig> printers, Thresholds? thresholds = null,
@@ -537,7 +538,7 @@ public sealed class SnmpPrinterClient : IPrinterQuery
             }
             catch (SnmpQueryException) { throw; }
             catch (Exception e) when (IsTimeout(e)) { continue; }
-            catch (Lextm.SharpSnmpLib.Security.DecryptionException)
+            catch (DecryptionException)
             {
                 throw new SnmpQueryException("SNMPv3 decryption failed: wrong privacy password or privacy protocol (DES/AES).");
             }
@@ -586,7 +587,7 @@ public sealed class SnmpPrinterClient : IPrinterQuery
                 return result;
             }
             catch (Exception e) when (IsTimeout(e)) { continue; }
-            catch (Lextm.SharpSnmpLib.Security.DecryptionException)
+            catch (DecryptionException)
             {
                 throw new SnmpQueryException("SNMPv3 decryption failed: wrong privacy password or privacy protocol (DES/AES).");
             }

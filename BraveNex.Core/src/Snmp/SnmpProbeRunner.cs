@@ -1,5 +1,4 @@
 using System.Text;
-using BraveNex.Core.Snmp;
 
 namespace BraveNex.Core.Snmp;
 

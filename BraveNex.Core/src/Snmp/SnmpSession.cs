@@ -93,7 +93,7 @@ public sealed class SnmpSession : IDisposable
                     _report = rep; // refresh report state; retry on Not-in-TimeWindow
                     // Retry only while another attempt remains. On the last attempt the report
                     // falls through to ExplainIfReport.
-                    if (rep.Variables().Any(v => v.Id + "" == Messenger.NotInTimeWindow + "") && attempt + 1 < attempts)
+                    if (rep.Variables().Any(v => v.Id.ToString() == Messenger.NotInTimeWindow.ToString()) && attempt + 1 < attempts)
                         continue;
                 }
                 SnmpPrinterClient.ExplainIfReport(response, _pc);
@@ -160,7 +160,7 @@ public sealed class SnmpSession : IDisposable
                 return result;
             }
             // Keys are the OIDs as the agent returned them, in dotted form.
-            foreach (var v in pdu.Variables) result[v.Id + ""] = SnmpPrinterClient.ToPy(v.Data);
+            foreach (var v in pdu.Variables) result[v.Id.ToString()] = SnmpPrinterClient.ToPy(v.Data);
             // OIDs the agent left out of the response are reported as null.
             foreach (var oid in oids) result.TryAdd(oid, null);
             return result;
@@ -295,14 +295,9 @@ public sealed class SnmpSession : IDisposable
         // partial result is returned without an error.
         for (int iter = 0; iter < 256; iter++)
         {
-            ISnmpMessage response;
-            try
-            {
-                response = ExchangeWithRetries(
-                    () => BuildBulk(cursor, maxRepetitions), timeoutMs, attempts,
-                    $"GETBULK {cursor} max-repetitions={maxRepetitions}");
-            }
-            catch (SnmpQueryException) { throw; }
+            var response = ExchangeWithRetries(
+                () => BuildBulk(cursor, maxRepetitions), timeoutMs, attempts,
+                $"GETBULK {cursor} max-repetitions={maxRepetitions}");
 
             var pdu = response.Pdu();
             int es = pdu.ErrorStatus.ToInt32();
@@ -319,7 +314,7 @@ public sealed class SnmpSession : IDisposable
                 // An end-of-view or no-such value ends the whole walk, and any later varbinds in
                 // this response are dropped.
                 if (v.Data is EndOfMibView or NoSuchObject or NoSuchInstance) return result;
-                var o = v.Id + "";
+                var o = v.Id.ToString();
                 // Match on base + "." so that base 1.3.6.1.2.1.1 does not take in 1.3.6.1.2.1.10.
                 if (!o.StartsWith(prefix, StringComparison.Ordinal) && o != baseOid) return result;
                 // Keys are the suffix after the base, e.g. base ...43.11.1.1.6 and row
@@ -346,13 +341,7 @@ public sealed class SnmpSession : IDisposable
         // without an error.
         for (int iter = 0; iter < 1024; iter++)
         {
-            ISnmpMessage response;
-            try
-            {
-                var useVersion = version;
-                response = ExchangeWithRetries(() => BuildGetNext(cursor, useVersion), timeoutMs, attempts, $"GETNEXT {cursor}");
-            }
-            catch (SnmpQueryException) { throw; }
+            var response = ExchangeWithRetries(() => BuildGetNext(cursor, version), timeoutMs, attempts, $"GETNEXT {cursor}");
 
             var pdu = response.Pdu();
             int es = pdu.ErrorStatus.ToInt32();
@@ -363,7 +352,7 @@ public sealed class SnmpSession : IDisposable
             if (pdu.Variables.Count == 0) break;
             var v = pdu.Variables[0];
             if (v.Data is EndOfMibView or NoSuchObject or NoSuchInstance) break;
-            var o = v.Id + "";
+            var o = v.Id.ToString();
             if (!o.StartsWith(prefix, StringComparison.Ordinal) && o != baseOid) break;
             var key = o.StartsWith(prefix, StringComparison.Ordinal) ? o.Substring(prefix.Length) : "";
             if (key.Length > 0) result[key] = SnmpPrinterClient.ToPy(v.Data);
@@ -410,7 +399,7 @@ public sealed class SnmpSession : IDisposable
                 if (Version == VersionCode.V3 && response is ReportMessage rep)
                 {
                     _report = rep;
-                    if (rep.Variables().Any(v => v.Id + "" == Messenger.NotInTimeWindow + "") && attempt + 1 < attempts)
+                    if (rep.Variables().Any(v => v.Id.ToString() == Messenger.NotInTimeWindow.ToString()) && attempt + 1 < attempts)
                         continue;
                 }
                 SnmpPrinterClient.ExplainIfReport(response, _pc);

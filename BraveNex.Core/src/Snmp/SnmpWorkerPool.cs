@@ -49,12 +49,11 @@ public sealed class SnmpWorkerPool : IDisposable
         Exception? first = null;
         foreach (var w in work)
         {
-            var captured = w;
             // Each wrapper keeps only the first exception and decrements in finally, so done is
             // set even when items throw.
             _queue.Add(() =>
             {
-                try { captured(); }
+                try { w(); }
                 catch (Exception ex) { Interlocked.CompareExchange(ref first, ex, null); }
                 finally { if (Interlocked.Decrement(ref remaining) == 0) done.Set(); }
             });

@@ -196,7 +196,7 @@ internal sealed class ControlForm : Form
     {
         var url = _server.Url;
         if (!string.IsNullOrEmpty(fragment))
-            url = url.TrimEnd('/') + "/" + (fragment.StartsWith('#') ? fragment : fragment);
+            url = url.TrimEnd('/') + "/" + fragment;
         try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
         catch (Exception ex) { MessageBox.Show(this, $"Could not open the browser.\n{url}\n\n{ex.Message}", "BraveNex Fleet Manager", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
     }

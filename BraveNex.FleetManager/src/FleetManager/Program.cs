@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Text.Json;
+using BraveNex.Core;
 using BraveNex.Core.Dashboard;
 using BraveNex.Core.Licensing;
 
@@ -12,7 +13,7 @@ internal static class Program
     private static int Main(string[] args)
     {
         LicenseService.IsShippedBuild = true;
-        AppLog.Write($"===== {System.DateTime.Now:yyyy-MM-dd HH:mm:ss} pid {Environment.ProcessId} BraveNex Fleet Manager {BraveNex.Core.AppVersion.Current} args={string.Join(' ', args)}");
+        AppLog.Write($"===== {DateTime.Now:yyyy-MM-dd HH:mm:ss} pid {Environment.ProcessId} BraveNex Fleet Manager {AppVersion.Current} args={string.Join(' ', args)}");
         var options = LaunchOptions.Parse(args);
         // Bad arguments exit with code 2, the same code used for config and server start failures.
         if (options.Error != null)
@@ -82,9 +83,9 @@ internal static class Program
         AppLog.Write("Config: " + monitor.ConfigPath);
 
         // The browser opens only in the plain windowed mode, and only after an 800 ms delay.
-        if (!options.NoBrowser && !options.Tray && !options.NoUi) _ = System.Threading.Tasks.Task.Run(async () =>
+        if (!options.NoBrowser && !options.Tray && !options.NoUi) _ = Task.Run(async () =>
         {
-            await System.Threading.Tasks.Task.Delay(800);
+            await Task.Delay(800);
             try { Process.Start(new ProcessStartInfo(server.Url) { UseShellExecute = true }); }
             catch (Exception ex) { AppLog.Line("browser open failed: " + ex.Message); }
         });
