@@ -17,7 +17,7 @@ public sealed class FleetConfig
 
     public int RefreshMinutes { get; set; } = RefreshInterval.DefaultMinutes;
 
-    /// <summary>Effective poll delay (seconds) used by the warm loop.</summary>
+    /// <summary>Effective poll delay (seconds) used by the poll loop.</summary>
     public int RefreshSeconds => RefreshMinutes * 60;
 
     public bool Notifications { get; set; } = true;

@@ -154,7 +154,7 @@ public sealed class MonitorService {
     }
 
     public Dictionary<string, object?> LicensePublic() {
-        Dictionary<string, object?> pub2;
+        Dictionary<string, object?> unlicensed;
         lock (_lock) {
             if (LicenseInfo != null) {
                 var pub = LicenseInfo.AsPublicDict();
@@ -165,7 +165,7 @@ public sealed class MonitorService {
             // The text is matched case-insensitively to tell a missing licence file apart from an
             // invalid one.
             var code = err != null && err.Contains("no license file", StringComparison.OrdinalIgnoreCase) ? "missing" : "invalid";
-            pub2 = new Dictionary<string, object?> {
+            unlicensed = new Dictionary<string, object?> {
                 ["ok"] = false,
                 ["code"] = code,
                 ["error"] = err ?? "no license",
@@ -174,8 +174,8 @@ public sealed class MonitorService {
         }
         // Called after leaving _lock, so fingerprint collection does not hold up polling or
         // snapshots. It can throw when no hardware IDs are readable.
-        pub2["request_code"] = RequestInfo().RequestCode;
-        return pub2;
+        unlicensed["request_code"] = RequestInfo().RequestCode;
+        return unlicensed;
     }
 
     /// <summary>Config snapshot for the UI with station passwords masked.</summary>

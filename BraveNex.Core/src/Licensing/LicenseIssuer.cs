@@ -5,7 +5,7 @@ using BraveNex.Core.Canonical;
 namespace BraveNex.Core.Licensing;
 
 /// <summary>
-/// v3.8: build a machine-locked license non-interactively. Used by the Admin
+/// Builds a machine-locked license non-interactively. Used by the Admin
 /// Tool after a customer pastes a request code; the operator supplies the
 /// license fields; we sign with the Admin private key and write
 /// the license file next to the Admin binary.
@@ -153,7 +153,7 @@ public static class LicenseIssuer
             w.WriteEndObject();
             w.WriteBoolean("vm_flagged", vm);
             w.WriteString("platform_at_request", platform);
-            // v3.12.0 Online: optional license id + issuer tag.
+            // Optional license id + issuer tag for the online check.
             // Skipped when empty.
             if (!string.IsNullOrWhiteSpace(req.LicenseId)) w.WriteString("license_id", req.LicenseId.Trim());
             if (!string.IsNullOrWhiteSpace(req.Issuer)) w.WriteString("issuer", req.Issuer.Trim());

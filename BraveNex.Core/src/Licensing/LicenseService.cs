@@ -34,7 +34,7 @@ public sealed class LicenseInfo
     public bool Perpetual { get; init; }
     public string? LicenseId { get; init; }
     public string? Issuer { get; init; }
-    /// <summary>v3.12.0: Online-check result.</summary>
+    /// <summary>Online-check result.</summary>
     public OnlineCheckTier OnlineTier { get; set; }
     public string? OnlineMessage { get; set; }
     public bool Limited { get; set; }

@@ -213,7 +213,7 @@ public sealed class ScanHit
     /// <summary>Port 443 answered.</summary>
     public bool HttpsOpen { get; set; }
 
-    /// <summary>Scheme picked for this printer's web span: https when HTTPS is up and HTTP isn't; otherwise http.</summary>
+    /// <summary>Scheme picked for this printer's web page: https when HTTPS is up and HTTP isn't; otherwise http.</summary>
     public string WebUrl { get; set; } = "";
     /// <summary>
     /// ToHit overwrites these with the scan's normalised settings.

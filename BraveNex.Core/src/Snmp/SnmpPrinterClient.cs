@@ -17,7 +17,7 @@ public sealed class SnmpPrinterClient : IPrinterQuery
     // Wire diagnostics: when enabled, a raw SNMP packet log is written per queried host.
     public SnmpDiagnosticOptions Diagnostics { get; set; } = new();
 
-    // Sticky-strategy cache: once a host's walk succeeds via a strategy (bulk2/getbulk/getnext),
+    // Sticky-strategy cache: once a host's walk succeeds via a strategy (getbulk-5/getbulk-2/getnext),
     // pin to that strategy on the next refresh instead of re-stepping down the ladder.
     private readonly ConcurrentDictionary<string, string> _walkProfiles = new(StringComparer.OrdinalIgnoreCase);
 
@@ -48,7 +48,7 @@ public sealed class SnmpPrinterClient : IPrinterQuery
             Port = pc.Port, Version = pc.Version, Ok = false, Error = null, Status = "ERROR", Severity = 3,
         };
 
-        // PERF: probe the printer's own HTTP/HTTPS port in PARALLEL with the SNMP walk instead of
+        // Probe the printer's own HTTP/HTTPS port in PARALLEL with the SNMP walk instead of
         // serially after it. The web hints feed the WebUrl / HttpOpen / HttpsOpen fields. Within the
         // cache window ApplyWebHints reuses the cached hints instead of spawning a task.
         Task<PrinterWeb.Hints>? webTask = null;
@@ -343,7 +343,7 @@ public sealed class SnmpPrinterClient : IPrinterQuery
                 onProgress?.Invoke(index, one);
             };
         }
-        // PERF: borrow the shared worker pool (created once and reused across refreshes) instead of
+        // Borrow the shared worker pool (created once and reused across refreshes) instead of
         // spinning up a fresh pool every call.
         Pool(concurrency).RunAll(actions);
         return results.ToList();
@@ -534,7 +534,7 @@ public sealed class SnmpPrinterClient : IPrinterQuery
                 // exception.
                 if (pdu.ErrorStatus.ToInt32() != 0) return null;
                 if (pdu.Variables.Count == 0) return null;
-                return ToPy(pdu.Variables[0].Data);
+                return ToValue(pdu.Variables[0].Data);
             }
             catch (SnmpQueryException) { throw; }
             catch (Exception e) when (IsTimeout(e)) { continue; }
@@ -582,7 +582,7 @@ public sealed class SnmpPrinterClient : IPrinterQuery
                     // "1.3.6.1.2.1.43.12.1.1.4" with "…4.1.2" gives key "1.2".
                     if (!full.StartsWith(prefix, StringComparison.Ordinal)) continue;
                     var key = full[prefix.Length..];
-                    result[key] = ToPy(v.Data);
+                    result[key] = ToValue(v.Data);
                 }
                 return result;
             }
@@ -659,7 +659,7 @@ public sealed class SnmpPrinterClient : IPrinterQuery
     }
 
     /// <summary>Convert an SNMP value to its native .NET equivalent.</summary>
-    internal static object? ToPy(ISnmpData val)
+    internal static object? ToValue(ISnmpData val)
     {
         var n = val.GetType().Name;
         // Null and the SNMP exception markers map to null so callers see a missing value, not

@@ -102,7 +102,7 @@ public sealed class SnmpSession : IDisposable
                 // Any error status yields null, the same as a no-such value.
                 if (pdu.ErrorStatus.ToInt32() != 0) return null;
                 if (pdu.Variables.Count == 0) return null;
-                return SnmpPrinterClient.ToPy(pdu.Variables[0].Data);
+                return SnmpPrinterClient.ToValue(pdu.Variables[0].Data);
             }
             catch (SnmpQueryException) { throw; }
             catch (Exception ex)
@@ -160,7 +160,7 @@ public sealed class SnmpSession : IDisposable
                 return result;
             }
             // Keys are the OIDs as the agent returned them, in dotted form.
-            foreach (var v in pdu.Variables) result[v.Id.ToString()] = SnmpPrinterClient.ToPy(v.Data);
+            foreach (var v in pdu.Variables) result[v.Id.ToString()] = SnmpPrinterClient.ToValue(v.Data);
             // OIDs the agent left out of the response are reported as null.
             foreach (var oid in oids) result.TryAdd(oid, null);
             return result;
@@ -321,7 +321,7 @@ public sealed class SnmpSession : IDisposable
                 // ...43.11.1.1.6.1.1 give "1.1". The base OID itself yields an empty key: it is
                 // not stored, but the cursor still moves past it.
                 var key = o.StartsWith(prefix, StringComparison.Ordinal) ? o.Substring(prefix.Length) : "";
-                if (key.Length > 0) result[key] = SnmpPrinterClient.ToPy(v.Data);
+                if (key.Length > 0) result[key] = SnmpPrinterClient.ToValue(v.Data);
                 cursor = v.Id;
                 advanced = true;
             }
@@ -355,7 +355,7 @@ public sealed class SnmpSession : IDisposable
             var o = v.Id.ToString();
             if (!o.StartsWith(prefix, StringComparison.Ordinal) && o != baseOid) break;
             var key = o.StartsWith(prefix, StringComparison.Ordinal) ? o.Substring(prefix.Length) : "";
-            if (key.Length > 0) result[key] = SnmpPrinterClient.ToPy(v.Data);
+            if (key.Length > 0) result[key] = SnmpPrinterClient.ToValue(v.Data);
             // Stop when the agent returns the same or a lower OID, so a looping agent cannot
             // repeat forever. That entry has already been stored above.
             if (v.Id <= cursor) break; // non-increasing cursor
