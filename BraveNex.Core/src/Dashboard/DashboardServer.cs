@@ -482,8 +482,7 @@ namespace BraveNex.Core.Dashboard
                 WriteJson(stream, 404, new { error = "log not found" });
                 return;
             }
-            var text = File.ReadAllBytes(path);
-            WriteBytes(stream, 200, "text/plain; charset=utf-8", text);
+            WriteBytes(stream, 200, "text/plain; charset=utf-8", File.ReadAllBytes(path));
         }
 
         // ------------------------------------------------------------------ HTTP I/O
